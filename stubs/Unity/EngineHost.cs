@@ -352,7 +352,9 @@ namespace UnityEngine
             if (t.IsArray) return Serialized(t.GetElementType());
             if (t.IsGenericType) return t.GetGenericTypeDefinition() == typeof(List<>) && Serialized(t.GetGenericArguments()[0]);
             if (typeof(Delegate).IsAssignableFrom(t)) return false;
+#pragma warning disable SYSLIB0050 // the engine's own rule: [Serializable] types are copied
             return t.IsSerializable || (t.IsValueType && t.Namespace == "UnityEngine");
+#pragma warning restore SYSLIB0050
         }
 
         static object CopyValue(object v, Dictionary<Object, Object> map)
