@@ -730,6 +730,8 @@ public class GameManager : MonoBehaviour
             if (invokeEvent) OnTierChanged?.Invoke(currentTier);
             Debug.Log($"[GM] Tier changed {prevTier} -> {currentTier} -- requesting AudioManager.SwitchToTier");
             AudioManager.Instance?.SwitchToTier(currentTier);
+            if (prevTier == MicrogameBase.DifficultyTier.Flow && currentTier == MicrogameBase.DifficultyTier.Grind) uiManager?.PlayTierTransfer1To2();
+            else if (prevTier == MicrogameBase.DifficultyTier.Grind && currentTier == MicrogameBase.DifficultyTier.Crunch) uiManager?.PlayTierTransfer2To3();
         }
         else
         {

@@ -86,7 +86,7 @@ public class Microgame_KeyTuning : MicrogameBase
     [Tooltip("If true, skip a spawn on a lane if the last spawned note on that lane is closer than minSpawnDistance.")]
     [SerializeField] private bool enforceMinDistanceBetweenSpawnedNotes = true;
     /// <summary>
-    /// Measured in world units between the lane's last spawn position and its spawn point.
+    /// Measured in world units between where the lane's newest note is now and its spawn point.
     /// </summary>
     [SerializeField] private float minSpawnDistance = 1.2f;
     [Tooltip("Safety lifetime for notes (seconds) - fallback destroy to avoid leaks.")]
@@ -202,10 +202,6 @@ public class Microgame_KeyTuning : MicrogameBase
 
     // Pools
     private Dictionary<GameObject, Queue<GameObject>> pool = new Dictionary<GameObject, Queue<GameObject>>();
-
-    // last spawn positions to enforce min distance
-    private Vector3 lastSpawnPosTop = Vector3.positiveInfinity;
-    private Vector3 lastSpawnPosBottom = Vector3.positiveInfinity;
 
     // Tune score (editable) - ToneScore
     private int toneScore = 0;
@@ -445,15 +441,16 @@ public class Microgame_KeyTuning : MicrogameBase
         }
     }
 
-    // Helper: check if last spawn on lane is within min distance
+    // Helper: check if the lane's newest note is still within min distance of its spawn point
     private bool IsNoteTooCloseToSpawn(Lane lane)
     {
-        Vector3 lastPos = (lane == Lane.Top) ? lastSpawnPosTop : lastSpawnPosBottom;
+        // Measured from where the lane's newest note is now; none on the lane reads as infinity.
+        ActiveNote newest = activeNotes.LastOrDefault(n => n.lane == lane && n.instance != null);
+        Vector3 lastPos = newest != null ? newest.instance.transform.position : Vector3.positiveInfinity;
         Transform spawnPt = (lane == Lane.Top) ? spawnPointTop : spawnPointBottom;
         // A missing spawn point never blocks spawning here; SpawnNoteOnLane then skips that lane.
         if (spawnPt == null) return false;
-        // positiveInfinity marks "nothing spawned yet on this lane", so the first spawn is never
-        // blocked.
+        // positiveInfinity marks a lane with no note on it, so a spawn there is never blocked.
         if (lastPos == Vector3.positiveInfinity) return false;
         return Vector3.Distance(lastPos, spawnPt.position) < minSpawnDistance;
     }
@@ -545,10 +542,6 @@ public class Microgame_KeyTuning : MicrogameBase
         // List order follows spawn order, but HandleKeyPress ranks notes by spawnTime rather than
         // by position in this list.
         activeNotes.Add(note);
-
-        // track last spawn position per lane for min-distance checks
-        if (lane == Lane.Top) lastSpawnPosTop = spawnPoint.position;
-        else lastSpawnPosBottom = spawnPoint.position;
     }
 
     #endregion

@@ -95,5 +95,7 @@ public class SimpleTimerText : MonoBehaviour
 
     public void Refresh()
     {
+        if (trackedMicrogame == null) return;
+        timeText.text = string.Format(timeFormat, Mathf.Max(0f, trackedMicrogame.GetTimeRemaining()));
     }
 }
