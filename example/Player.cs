@@ -16,11 +16,13 @@ public class Player
     public const float FrameTime = 1f / 60f;
     public const string Usage = "commands: wait SECONDS | click NAME | key KEY | type TEXT | down X Y | move X Y | up X Y | show | quit";
 
-    public Player()
+    // Starts the player on the named scene, or on no scene when null.
+    public Player(string scene = "MainMenu")
     {
         EngineHost.Reset();
         Scenes.Register();
-        EngineHost.LoadScene("MainMenu");
+        if (scene == null) return;
+        EngineHost.LoadScene(scene);
         Frame();
     }
 

@@ -156,6 +156,8 @@ namespace UnityEngine
         float startedAt = float.NaN;
 
         public bool isPlaying => clip != null && !float.IsNaN(startedAt) && (loop || Time.time - startedAt < clip.length);
+        // The playback position in seconds.
+        public float time => isPlaying ? (Time.time - startedAt) % clip.length : 0f;
 
         public void Play() { startedAt = Time.time; }
         public void Stop() { startedAt = float.NaN; }
