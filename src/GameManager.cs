@@ -526,6 +526,11 @@ public class GameManager : MonoBehaviour
     /// </summary>
     private void RegisterPreloadedSelection(MicrogameBase prefab)
     {
+        // FinishAllMicrogames takes the preloaded entry off the front of the remaining list, as
+        // SelectNextMicrogame does, so each entry is played once.
+        if (gameMode == GameMode.FinishAllMicrogames && remainingMicrogames != null && remainingMicrogames.Count > 0 && remainingMicrogames[0] == prefab)
+            remainingMicrogames.RemoveAt(0);
+
         // When repeat prevention is off, the lists are not maintained at all. SelectNextMicrogame
         // then ignores them.
         if (!preventRecentRepeats || prefab == null) return;
