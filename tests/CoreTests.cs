@@ -28,6 +28,10 @@ static class Play
         game.StartMicrogame(tier, speed);
         return game;
     }
+
+    // Calls a private method of a script, for the rules the game loop rests on.
+    public static object Call(object target, string method, params object[] args) =>
+        target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(target, args);
 }
 
 public class GameSessionDataTests
