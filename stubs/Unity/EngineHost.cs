@@ -35,11 +35,11 @@ namespace UnityEngine
 
         // ---------------- host calls ----------------
 
-        // Drops every object, scene, coroutine and input state, as a fresh start of the player.
+        // Destroys every object, as the player does when it quits, and drops the scenes,
+        // coroutines and input state, for a fresh start.
         public static void Reset()
         {
-            foreach (var go in objects) go.destroyed = true;
-            foreach (var b in behaviours) b.destroyed = true;
+            foreach (var root in Roots()) DestroyNow(root);
             objects.Clear();
             behaviours.Clear();
             coroutines.Clear();
