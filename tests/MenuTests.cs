@@ -119,6 +119,19 @@ public class HudTests
     }
 
     [Fact]
+    public void BreatherFadesItsMaskInToTheTargetOpacity()
+    {
+        var p = new Player("GameScene");
+        var breather = Object.Instantiate((GameObject)Manager().Get("breatherPanelPrefab"));
+        var mask = breather.transform.Find("FragMask").GetComponent<Image>();
+        Assert.InRange(mask.color.a, 0f, 0.01f);
+        p.Wait(1.5f);
+        Assert.InRange(mask.color.a, 0.2f, 0.25f);
+        p.Wait(1.6f);
+        Assert.Equal(0.45f, mask.color.a, 3);
+    }
+
+    [Fact]
     public void BarTimerNarrowsAndChangesBandAndTextTimerCountsSeconds()
     {
         var p = new Player("GameScene");
