@@ -10,7 +10,6 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
-        public bool orthographic = true;
         public float orthographicSize = 5f;
 
         // The enabled camera tagged MainCamera in the loaded scenes.
@@ -160,7 +159,6 @@ namespace UnityEngine
         public float time => isPlaying ? (Time.time - startedAt) % clip.length : 0f;
 
         public void Play() { startedAt = Time.time; }
-        public void Stop() { startedAt = float.NaN; }
 
         // A temporary "One shot audio" object plays the clip at the point and is destroyed when
         // the clip has run.

@@ -55,8 +55,6 @@ namespace UnityEngine
         internal SceneData sceneData;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;

@@ -43,7 +43,7 @@ namespace UnityEngine.InputSystem
                 if (k == Key.None) continue;
                 string name = names.TryGetValue(k, out var n) ? n : k.ToString();
                 if (k >= Key.Digit1 && k <= Key.Digit0) name = name.Substring(5);
-                keys[k] = new KeyControl { keyCode = k, displayName = name };
+                keys[k] = new KeyControl { displayName = name };
             }
             all = keys.Values.ToArray();
         }
@@ -112,10 +112,7 @@ namespace UnityEngine.InputSystem.Controls
         internal void Latch() { before = now; now = raw; }
     }
 
-    public sealed class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-    }
+    public sealed class KeyControl : ButtonControl { }
 
     public sealed class Vector2Control : InputControl
     {
