@@ -249,6 +249,9 @@ public class CableVisualController : MonoBehaviour
         // Set before starting the coroutine because the coroutine checks this flag every frame and
         // exits when it is false.
         isReturning = true;
+        // A release unplugs the head, so Update stops pinning it to the port it was snapped to.
+        isSnapped = false;
+        snappedToPort = null;
 
         // Either coroutine path ends by restoring body visibility to showBodyOnSpawn.
         if (returnDuration > 0f)
@@ -333,7 +336,7 @@ public class CableVisualController : MonoBehaviour
         float elapsed = 0f;
         // Start point is taken once, so the lerp below is a fixed-duration straight path, e.g. 0.3
         // s means the head is halfway at 0.15 s.
-        Vector3 startHead = (cableSnapPos != null) ? cableSnapPos.position : (cableHeadRoot != null) ? cableHeadRoot.position : transform.position;
+        Vector3 startHead = (cableSnapPos != null) ? cableSnapPos.position : (cableHeadRoot != null) ? cableHeadRoot.position : displayedHeadPos;
 
         // If duration <= 0 - instantaneous snap
         if (duration <= 0f)
@@ -401,7 +404,7 @@ public class CableVisualController : MonoBehaviour
                 yield break;
             }
 
-            Vector3 cur = (cableSnapPos != null) ? cableSnapPos.position : (cableHeadRoot != null) ? cableHeadRoot.position : transform.position;
+            Vector3 cur = (cableSnapPos != null) ? cableSnapPos.position : (cableHeadRoot != null) ? cableHeadRoot.position : displayedHeadPos;
 
             // Reaching within 0.001 units ends the return; a returnSpeed of zero or less never
             // gets there, so the loop runs until cancelled.

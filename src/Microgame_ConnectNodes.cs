@@ -120,10 +120,11 @@ public class Microgame_ConnectNodes : MicrogameBase
             case DifficultyTier.Grind: chosenCount = grindCount; break;
             case DifficultyTier.Crunch: chosenCount = crunchCount; break;
         }
-        // The pair count is held between 1 and the smaller of the cable prefab count and the cable
-        // spawn point count. For example, crunchCount 6 with 4 cable prefabs and 5 cable spawns
-        // gives 4 pairs.
-        chosenCount = Mathf.Clamp(chosenCount, 1, Mathf.Min(cablePrefabs.Count, cableSpawnPoints.Count));
+        // The pair count is held between 1 and the smallest of the prefab and spawn point counts
+        // of cables and ports. For example, crunchCount 6 with 4 cable prefabs and 5 spawns of
+        // each gives 4 pairs.
+        int pairTypeCount = Mathf.Min(cablePrefabs.Count, portPrefabs.Count);
+        chosenCount = Mathf.Clamp(chosenCount, 1, Mathf.Min(pairTypeCount, Mathf.Min(cableSpawnPoints.Count, portSpawnPoints.Count)));
         // spawnCount is the number of connections needed to win, so it must equal the number of
         // pairs actually placed.
         spawnCount = Mathf.Min(chosenCount, cablePrefabs.Count);
@@ -132,8 +133,9 @@ public class Microgame_ConnectNodes : MicrogameBase
         CleanupAll();
 
         // --- Build unique typeIndex selection (avoid duplicate types) ---
+        // Only indices that have both a cable and a port prefab can form a pair.
         List<int> availableTypes = new List<int>();
-        for (int i = 0; i < cablePrefabs.Count; i++) availableTypes.Add(i);
+        for (int i = 0; i < pairTypeCount; i++) availableTypes.Add(i);
 
         List<int> selectedTypeIndices = new List<int>();
         // Each pick removes its type from the pool, so no two pairs share a cable type while
@@ -142,7 +144,7 @@ public class Microgame_ConnectNodes : MicrogameBase
         {
             if (availableTypes.Count == 0)
             {
-                for (int j = 0; j < cablePrefabs.Count; j++) availableTypes.Add(j);
+                for (int j = 0; j < pairTypeCount; j++) availableTypes.Add(j);
             }
             int rTypePos = Random.Range(0, availableTypes.Count);
             int chosenType = availableTypes[rTypePos];
@@ -240,7 +242,9 @@ public class Microgame_ConnectNodes : MicrogameBase
 
             // sticker color selection: unique (no duplicates) if enabled
             Color stickerColor;
-            if (uniqueStickerColors)
+            // With no sticker colours set, every sticker is white.
+            if (stickerColors.Count == 0) stickerColor = Color.white;
+            else if (uniqueStickerColors)
             {
                 // refill pool when all colors have been used
                 if (colorPool.Count == 0) colorPool = new List<Color>(stickerColors);

@@ -303,6 +303,11 @@ public class Microgame_FocusUp : MicrogameBase
         float L = gaugeLength; // world length of line
         if (L <= 0.0001f) return;
 
+        // Renderers on inactive objects are not found or measured, so the zones are shown before
+        // their widths are read.
+        if (greatZoneInstance != null) greatZoneInstance.SetActive(true);
+        if (goodZoneInstance != null) goodZoneInstance.SetActive(true);
+
         // half width along axis in world units
         float halfG = GetHalfWidthWorld(greatZoneInstance);
         float halfO = GetHalfWidthWorld(goodZoneInstance);
@@ -539,8 +544,8 @@ public class Microgame_FocusUp : MicrogameBase
         {
             // dynamic instantiation fallback
             if (ghostNeedlePrefab == null) return null;
-            // An empty pool creates a ghost that is never added to the list, so it is not
-            // destroyed by CleanupGhosts.
+            // An empty pool creates a ghost that is never added to the list, so DisableAfter
+            // destroys it when its lifetime ends.
             var go = Instantiate(ghostNeedlePrefab, trailParent != null ? trailParent : this.transform, false);
             go.SetActive(false);
             return go;
@@ -582,6 +587,7 @@ public class Microgame_FocusUp : MicrogameBase
             yield return null;
         }
         if (obj != null) obj.SetActive(false);
+        if (obj != null && !ghostPool.Contains(obj)) Destroy(obj);
     }
 
     private void HandleInput()

@@ -104,6 +104,60 @@ public class MicrogameTests
     }
 
     [Fact]
+    public void ConnectNodesPairsOnlyWhatBothSidesCanPlaceAndNeedsNoStickerColours()
+    {
+        Random.InitState(3);
+        var p = Play.EmptyScene();
+        var prefab = Microgames.ConnectNodes();
+        ((List<Transform>)prefab.Get("portSpawnPoints")).RemoveRange(3, 3);
+        ((List<GameObject>)prefab.Get("portPrefabs")).RemoveAt(5);
+        ((List<Color>)prefab.Get("stickerColors")).Clear();
+        var results = new List<bool>();
+        var game = Play.Start(prefab, Tier.Crunch, results);
+        var cables = Children(game, "Cable_").Where(c => c.name.EndsWith("(Clone)")).ToList();
+        Assert.Equal(3, cables.Count);
+        foreach (var cable in cables)
+            Drag(p, cable.Find("CableHead").position, Children(game, cable.name.Replace("Cable_", "Port_")).Single().position);
+        Assert.Equal(new[] { true }, results);
+    }
+
+    [Fact]
+    public void ACableReleasedFromItsPortIsDrawnBackToItsSpawn()
+    {
+        Random.InitState(3);
+        var p = Play.EmptyScene();
+        var game = Play.Start(Microgames.ConnectNodes(), Tier.Flow, new List<bool>());
+        var cable = Children(game, "Cable_").First(c => c.name.EndsWith("(Clone)"));
+        Vector3 spawn = cable.Find("CableHead").position;
+        Drag(p, spawn, Children(game, cable.name.Replace("Cable_", "Port_")).Single().position);
+        var vis = cable.GetComponent<CableVisualController>();
+        vis.ReleaseAndReturnToSpawn();
+        p.Wait(0.5f);
+        Assert.Equal(spawn, vis.Get("displayedHeadPos"));
+    }
+
+    [Fact]
+    public void FocusUpZonesStayInsideTheGauge()
+    {
+        Random.InitState(1);
+        Play.EmptyScene();
+        var prefab = Microgames.FocusUp();
+        // The zone's art is twice as wide as its root's scale.
+        prefab.Set("goodFocusZonePrefab", EngineHost.MakePrefab("WideZone", root =>
+        {
+            var art = Scenes.Obj("Art", root.transform, typeof(SpriteRenderer));
+            art.GetComponent<SpriteRenderer>().sprite = Scenes.Blank("Art");
+            art.transform.localScale = new Vector3(2f, 1f, 1f);
+        }));
+        for (int i = 0; i < 20; i++)
+        {
+            var bounds = Play.Start(prefab, Tier.Flow, new List<bool>()).transform.Find("GoodFocusZone_Instance").GetComponentInChildren<Renderer>().bounds;
+            Assert.InRange(bounds.min.x, -6.001f, 6f);
+            Assert.InRange(bounds.max.x, -6f, 6.001f);
+        }
+    }
+
+    [Fact]
     public void FocusUpScoresGreatAndGoodAndAMissResetsOrUsesTheSpare()
     {
         var p = Play.EmptyScene();
