@@ -73,9 +73,10 @@ public abstract class MicrogameBase : MonoBehaviour
     public GameObject GetEndPanelPrefab(bool success) => success ? winEndPanel : loseEndPanel;
 
     /// <summary>
-    /// Total duration of this microgame instance (seconds) — accounts for win condition multipliers.
+    /// Total duration of this microgame instance (seconds) — accounts for win condition multipliers
+    /// and speed, so it matches the time remaining at the start.
     /// </summary>
-    public float GetTotalTime() => Mathf.Max(0.01f, computedTotalDuration);
+    public float GetTotalTime() => Mathf.Max(0.01f, computedTotalDuration / GetActiveSpeedModifier());
 
     /// <summary>
     /// Returns the currently active speed modifier (tier modifier).
@@ -97,8 +98,8 @@ public abstract class MicrogameBase : MonoBehaviour
         // Default 6 s base: CompleteTask gives 4.8 s, SurviveTimer gives 7.5 s.
         computedTotalDuration = Mathf.Max(0.01f, baseDuration * winMul);
 
-        // Real time left is total divided by speed: 4.8 s at 1.5x speed gives 3.2 s, while
-        // GetTotalTime still reports 4.8.
+        // Real time left is total divided by speed: 4.8 s at 1.5x speed gives 3.2 s, as does
+        // GetTotalTime.
         timeRemaining = computedTotalDuration / activeSpeedModifier;
 
         // Set before OnStart so a subclass ending the game inside OnStart is honoured by EndGame.

@@ -57,7 +57,7 @@ public class MicrogameBaseTests
         Play.EmptyScene();
         var results = new List<bool>();
         var spam = Play.Start(Microgames.SpamThyCode(), MicrogameBase.DifficultyTier.Flow, results, 1.5f);
-        Assert.Equal(4.8f, spam.GetTotalTime(), 3);
+        Assert.Equal(3.2f, spam.GetTotalTime(), 3);
         Assert.Equal(3.2f, spam.GetTimeRemaining(), 3);
         var pizza = Play.Start(Microgames.PizzaDef(), MicrogameBase.DifficultyTier.Flow, results);
         Assert.Equal(7.5f, pizza.GetTotalTime(), 3);
