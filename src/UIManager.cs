@@ -581,13 +581,13 @@ public class UIManager : MonoBehaviour
 
     /// <summary>
     /// Tier objects are chosen by the enum's integer value, clamped, so an out-of-range tier shows
-    /// the last or first object. The legacy sprite path maps Flow, Grind and Crunch explicitly and
-    /// uses index 0 for any other value.
+    /// the last or first object. The legacy sprite path, taken when no tier object is assigned,
+    /// maps Flow, Grind and Crunch explicitly and uses index 0 for any other value.
     /// </summary>
     void UpdateTierIcon(MicrogameBase.DifficultyTier tier)
     {
         // If runtime tier prefab instances exist, enable/disable them rather than swapping sprites
-        if (tierRuntimeInstances != null && tierRuntimeInstances.Count >= 3)
+        if (tierRuntimeInstances != null && tierRuntimeInstances.Count >= 3 && tierRuntimeInstances.Exists(t => t != null))
         {
             // disable all
             for (int i = 0; i < tierRuntimeInstances.Count; i++)
@@ -622,9 +622,9 @@ public class UIManager : MonoBehaviour
     // Call this whenever passion changes, passing the OLD value
     public void AnimatePassionChange(int oldPassion, int newPassion)
     {
-        // clamp inputs to the number of passion icons
-        oldPassion = Mathf.Clamp(oldPassion, 0, passionIcons.Count);
-        newPassion = Mathf.Clamp(newPassion, 0, passionIcons.Count);
+        // clamp inputs to the number of passion slots or icons, whichever is larger
+        oldPassion = Mathf.Clamp(oldPassion, 0, Mathf.Max(passionIcons.Count, passionSlotRuntimes.Count));
+        newPassion = Mathf.Clamp(newPassion, 0, Mathf.Max(passionIcons.Count, passionSlotRuntimes.Count));
 
         // Nothing changed, so no animation or state reset is needed.
         if (oldPassion == newPassion) return;
@@ -654,7 +654,7 @@ public class UIManager : MonoBehaviour
                             // copy and is destroyed instead.
                             StartCoroutine(DisableAfter(slot.refillAnimInstance, dur));
                         }
-                        else if (i < passionIcons.Count && PassionRefillAnimSprite != null)
+                        else if (i < passionIcons.Count && passionIcons[i] != null && PassionRefillAnimSprite != null)
                         {
                             var inst = Instantiate(PassionRefillAnimSprite, passionIcons[i].transform, false);
                             // Last sibling draws the effect on top of the icon.
@@ -699,7 +699,7 @@ public class UIManager : MonoBehaviour
                         slot.consumedAnimInstance.SetActive(true);
                         StartCoroutine(DisableAfter(slot.consumedAnimInstance, dur));
                     }
-                    else if (i >= 0 && i < passionIcons.Count && PassionConsumedAnimSprite != null)
+                    else if (i >= 0 && i < passionIcons.Count && passionIcons[i] != null && PassionConsumedAnimSprite != null)
                     {
                         var inst = Instantiate(PassionConsumedAnimSprite, passionIcons[i].transform, false);
                         inst.transform.SetAsLastSibling();
@@ -812,6 +812,7 @@ public class UIManager : MonoBehaviour
             {
                 case PassionState.Full:
                     if (pr.fullInstance != null) pr.fullInstance.SetActive(true);
+                    else if (slotIndex < passionIcons.Count && passionFullSprite != null) passionIcons[slotIndex].sprite = passionFullSprite;
                     break;
 
                 case PassionState.ConsumedAnim:

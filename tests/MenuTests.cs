@@ -113,9 +113,24 @@ public class HudTests
         gm.RemovePassion(1);
         var icons = Enumerable.Range(1, 3).Select(i => Player.Find("PassionIcon" + i).GetComponent<Image>().sprite.name);
         Assert.Equal(new[] { "PassionFull", "PassionFull", "PassionEmpty" }, icons);
+        gm.AddPassion(1);
+        Assert.Equal(new[] { "PassionFull", "PassionFull", "PassionFull" }, icons);
         gm.SetTier(MicrogameBase.DifficultyTier.Crunch);
         Assert.NotNull(Player.Find("CrunchTier"));
         Assert.Null(Player.Find("FlowTier"));
+    }
+
+    [Fact]
+    public void TierIconSwapsItsSpriteWhenNoTierObjectsAreSet()
+    {
+        Play.EmptyScene();
+        var ui = Scenes.Obj("UIManager", null).AddComponent<UIManager>();
+        var icon = Scenes.Obj("TierIcon", null, typeof(Image)).GetComponent<Image>();
+        var sprites = new[] { Scenes.Blank("Flow"), Scenes.Blank("Grind"), Scenes.Blank("Crunch") };
+        ui.Set("tierIcon", icon).Set("tierSprites", sprites);
+        Play.Frames(1);
+        ui.UpdateHUD(3, 0, 0, MicrogameBase.DifficultyTier.Grind);
+        Assert.Equal("Grind", icon.sprite.name);
     }
 
     [Fact]
