@@ -467,7 +467,8 @@ public class GameManager : MonoBehaviour
                 ChangePassion(-1);
             }
 
-            lastWasShop = false;
+            // Only a win moves the count on, so a loss keeps the shop closed at the same count.
+            if (playerWon) lastWasShop = false;
             yield return DeltaWait(0.5f);
         } // end while
 
@@ -790,8 +791,7 @@ public class GameManager : MonoBehaviour
     {
         if (!isShopActive) return false;
         // The shop triggers on every multiple of gamesBetweenShops wins, for example at 5, 10 and
-        // 15. lastWasShop stops it from opening again before another microgame has been played at
-        // the same count.
+        // 15. lastWasShop stops it from opening again at the same count, until another win.
         bool needsByCount = successfulMicrogamesCount > 0 && gamesBetweenShops > 0 && (successfulMicrogamesCount % gamesBetweenShops == 0);
         bool forced = forceNextGameIsShop;
         // A forced shop is consumed once and also overrides the lastWasShop guard.

@@ -99,6 +99,26 @@ public class GameManagerRulesTests
     }
 
     [Fact]
+    public void ALossAfterTheShopDoesNotOpenItAgain()
+    {
+        Random.InitState(5);
+        var p = new Player("GameScene");
+        var gm = Player.Find("GameManager").GetComponent<GameManager>();
+        gm.Set("successfulMicrogamesCount", 5);
+        int opened = 0;
+        for (int i = 0; i < 60 * 25; i++)
+        {
+            p.Frame();
+            if (Player.Find("ShopPanel") == null) continue;
+            opened++;
+            p.Click("CloseShopButton");
+        }
+        Assert.Equal(1, opened);
+        Assert.True((int)gm.Get("totalMicrogameAttempts") >= 2);
+        Assert.Equal(5, gm.GetSuccessfulMicrogamesCount());
+    }
+
+    [Fact]
     public void ATransitionAskedForWhileOneIsActiveGetsTheFallback()
     {
         Scene();
