@@ -119,16 +119,16 @@ public class Microgame_PizzaDef : MicrogameBase
             releasedThisFrame = Mouse.current.leftButton.wasReleasedThisFrame;
             inputPosition = Mouse.current.position.ReadValue();
         }
-        // 2. Check Touch (if Mouse is null)
-        else if (Touchscreen.current != null && Touchscreen.current.primaryTouch.press.isPressed)
+        // 2. Check Touch (if Mouse is null); read while lifted too, so the release is seen
+        else if (Touchscreen.current != null)
         {
-            isPressed = true;
+            isPressed = Touchscreen.current.primaryTouch.press.isPressed;
             pressedThisFrame = Touchscreen.current.primaryTouch.press.wasPressedThisFrame;
             releasedThisFrame = Touchscreen.current.primaryTouch.press.wasReleasedThisFrame;
             inputPosition = Touchscreen.current.primaryTouch.position.ReadValue();
         }
 
-        // With neither mouse nor an active touch, inputPosition stays at screen origin; nothing is
+        // With neither mouse nor touchscreen, inputPosition stays at screen origin; nothing is
         // pressed so no drag starts or moves.
         Vector2 worldPos = mainCam.ScreenToWorldPoint(inputPosition);
 

@@ -378,6 +378,10 @@ public class Microgame_SpamThyCode : MicrogameBase
             }
         }
 
+        // Backspace, when allowed, trims the shown text as the legacy path does; typedCount stays.
+        if (allowBackspace && Keyboard.current.backspaceKey.wasPressedThisFrame && typedBuffer.Length > 0)
+            typedBuffer = typedBuffer.Substring(0, typedBuffer.Length - 1);
+
         // Use allKeys to iterate (works across layouts)
         ReadOnlyArray<KeyControl> keys = Keyboard.current.allKeys;
         for (int i = 0; i < keys.Count; i++)

@@ -57,6 +57,7 @@ namespace UnityEngine.InputSystem
         public KeyControl vKey => keys[Key.V];
         public KeyControl wKey => keys[Key.W];
         public KeyControl spaceKey => keys[Key.Space];
+        public KeyControl backspaceKey => keys[Key.Backspace];
         public KeyControl leftShiftKey => keys[Key.LeftShift];
         public KeyControl rightShiftKey => keys[Key.RightShift];
         public KeyControl upArrowKey => keys[Key.UpArrow];
