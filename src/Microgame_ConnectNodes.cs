@@ -556,7 +556,7 @@ public class Microgame_ConnectNodes : MicrogameBase
         {
             // last fallback: distance-to-port-snap-pos
             float snapDist = 0.5f;
-            float d = Vector2.Distance((Vector2)(portSnapPosLookup.ContainsKey(portGO) ? portSnapPosLookup[portGO] : portGO.transform).position, (Vector2)cableSnapWorld);
+            float d = Vector2.Distance((portSnapPosLookup.ContainsKey(portGO) ? portSnapPosLookup[portGO] : portGO.transform).position, cableSnapWorld);
             snapped = (d < snapDist);
         }
 
@@ -843,7 +843,7 @@ public class Microgame_ConnectNodes : MicrogameBase
         };
 
         // transform local corners (including offset) into world space using transform.TransformPoint
-        Vector2 localCenter = (Vector2)box.transform.TransformPoint((Vector3)offset);
+        Vector2 localCenter = box.transform.TransformPoint(offset);
 
         // Only rotation about Z is applied, which is all a 2D box can have.
         float rotZ = box.transform.eulerAngles.z * Mathf.Deg2Rad;

@@ -61,7 +61,7 @@ public class Microgame_SpamThyCode : MicrogameBase
     private string typedBuffer = "";
     private bool acceptingInput = false;
     private float acceptDelayAcc = 0f;
-    private System.Text.RegularExpressions.Regex allowedRegex = null;
+    private Regex allowedRegex = null;
 
     // legacy edge detection
     private HashSet<KeyCode> legacyKeysThisFrame = new HashSet<KeyCode>();

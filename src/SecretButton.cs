@@ -114,7 +114,7 @@ public class SecretButton : MonoBehaviour
     {
         // maxCounter must be above zero or t becomes NaN or infinite. At counter 4 of 10, scale is
         // lerp(1, 2.5, 0.4) = 1.6.
-        float t = (float)counter / (float)maxCounter;
+        float t = (float)counter / maxCounter;
         float s = Mathf.Lerp(baseScale, maxScale, t);
         // scaleTargets must be assigned in the inspector; a null list throws here.
         foreach ( Transform obj in scaleTargets)
