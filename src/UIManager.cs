@@ -90,7 +90,7 @@ public class UIManager : MonoBehaviour
     [Tooltip("If slotTransform is null, UIManager will try to use the corresponding passionIcons[i].transform as the slot position.")]
     [SerializeField] private List<PassionSlotConfig> passionSlots = new List<PassionSlotConfig>(3);
 
-    // runtime slot lookup (so we can implement Option A logic)
+    // runtime slot lookup
     private List<PassionSlotRuntime> passionSlotRuntimes = new List<PassionSlotRuntime>();
 
     [System.Serializable]
@@ -188,10 +188,10 @@ public class UIManager : MonoBehaviour
         if (passionIcons.Count < 1)
             Debug.LogWarning("UIManager: passionIcons list is empty. Assign Image references in the inspector.");
 
-        // Build Passion slot runtime list (Option A)
+        // Build Passion slot runtime list
         InitializePassionSlots();
 
-        // Initialize tier prefab instances if configured (Option A)
+        // Initialize tier prefab instances if configured
         InitializeTierPrefabs();
 
         // initialize optional tier transfer prefab instances
@@ -546,7 +546,7 @@ public class UIManager : MonoBehaviour
     /// </summary>
     void UpdatePassionIcons(int currentPassion)
     {
-        // If runtime slots exist (Option A), use them. Otherwise fall back to old Image sprites logic.
+        // If runtime slots exist, use them. Otherwise fall back to old Image sprites logic.
         if (passionSlotRuntimes != null && passionSlotRuntimes.Count > 0)
         {
             for (int i = 0; i < passionSlotRuntimes.Count; i++)
@@ -637,7 +637,7 @@ public class UIManager : MonoBehaviour
             {
                 if (i < 0) continue;
 
-                // Option A: if we have runtime slots, show refill anim under that slot
+                // if we have runtime slots, show refill anim under that slot
                 if (i < passionSlotRuntimes.Count || (i >= 0 && i < passionIcons.Count))
                 {
                     if (i < passionSlotRuntimes.Count)
@@ -1173,7 +1173,7 @@ public class UIManager : MonoBehaviour
         }
 
         // Prefer instantiating under uiPanelParent if available, else under transitionParent, otherwise root
-        Transform parent = uiPanelParent != null ? uiPanelParent : (transitionParent != null ? transitionParent : null);
+        Transform parent = uiPanelParent != null ? uiPanelParent : transitionParent;
 
         if (parent != null)
         {
