@@ -115,7 +115,7 @@ public class Microgame_FocusUp : MicrogameBase
     private bool inputPressedThisFrame;
     #endregion
 
-    #region Randomization and debug settings//
+    #region Randomization and debug settings
     [Header("Randomization")]
     [Tooltip("Optional: if true use fixed random seed for deterministic behavior (useful for tests).")]
     [SerializeField] private bool useFixedSeed = false;
@@ -278,18 +278,17 @@ public class Microgame_FocusUp : MicrogameBase
     {
         if (greatZoneInstance != null)
         {
-            greatZoneInstance.transform.localScale = MultiplyXY(greatZoneInstance.transform.localScale, greatScale);
+            greatZoneInstance.transform.localScale = ReplaceXY(greatZoneInstance.transform.localScale, greatScale);
         }
         if (goodZoneInstance != null)
         {
-            goodZoneInstance.transform.localScale = MultiplyXY(goodZoneInstance.transform.localScale, goodScale);
+            goodZoneInstance.transform.localScale = ReplaceXY(goodZoneInstance.transform.localScale, goodScale);
         }
     }
 
-    private Vector3 MultiplyXY(Vector3 orig, Vector2 newXY)
+    private Vector3 ReplaceXY(Vector3 orig, Vector2 newXY)
     {
-        // The tier values replace x and y outright rather than multiplying them; only z is kept
-        // from the current scale.
+        // The tier values replace x and y outright; only z is kept from the current scale.
         return new Vector3(newXY.x, newXY.y, orig.z);
     }
 
@@ -309,14 +308,14 @@ public class Microgame_FocusUp : MicrogameBase
         if (goodZoneInstance != null) goodZoneInstance.SetActive(true);
 
         // half width along axis in world units
-        float halfG = GetHalfWidthWorld(greatZoneInstance);
-        float halfO = GetHalfWidthWorld(goodZoneInstance);
+        float halfGreat = GetHalfWidthWorld(greatZoneInstance);
+        float halfGood = GetHalfWidthWorld(goodZoneInstance);
 
         // base lower/upper bounds so zone doesn't extend beyond endpoints
-        float greatMin = halfG / L;
-        float greatMax = 1f - (halfG / L);
-        float goodMin = halfO / L;
-        float goodMax = 1f - (halfO / L);
+        float greatMin = halfGreat / L;
+        float greatMax = 1f - (halfGreat / L);
+        float goodMin = halfGood / L;
+        float goodMax = 1f - (halfGood / L);
 
         // sanitize ranges
         greatMin = Mathf.Clamp01(greatMin);
@@ -333,8 +332,8 @@ public class Microgame_FocusUp : MicrogameBase
         float maxDist = Mathf.Max(minDist, maxFocusZoneDistance);
 
         // precompute max allowed center-to-center distance given same size edges and not going outside this gauge:
-        // Max possible center-to-center along axis is L - (halfG + halfO) -> subtract sizes
-        float maxAllowedByLength = Mathf.Max(0f, L - (halfG + halfO));
+        // Max possible center-to-center along axis is L - (halfGreat + halfGood) -> subtract sizes
+        float maxAllowedByLength = Mathf.Max(0f, L - (halfGreat + halfGood));
 
         // we'll sample continuous candidate for great
         float greatCandidate = 0.5f;
@@ -373,8 +372,8 @@ public class Microgame_FocusUp : MicrogameBase
                 switch (fallbackMode)
                 {
                     // Clamp narrows the distance window to what the gauge can hold, then looks for
-                    // good positions on either side of the great center. Example: L=10, halfG=0.5,
-                    // halfO=0.9 gives maxAllowedByLength=8.6, so a maxDist of 4 stays 4 and the
+                    // good positions on either side of the great center. Example: L=10, halfGreat=0.5,
+                    // halfGood=0.9 gives maxAllowedByLength=8.6, so a maxDist of 4 stays 4 and the
                     // windows are great±0.1..0.4.
                     case ZoneFallbackMode.Clamp:
                         // clamp desired distance into allowed max by length
@@ -414,7 +413,7 @@ public class Microgame_FocusUp : MicrogameBase
                     // give factor 5/7.
                     case ZoneFallbackMode.Shrink:
                         // Attempt shrinking sizes: reduce local sizes (x) proportionally so both can be placed
-                        float totalSize = halfG + halfO;
+                        float totalSize = halfGreat + halfGood;
                         if (totalSize > 0f)
                         {
                             // A factor of 1 means the sizes already fit, so nothing is scaled and
@@ -426,13 +425,13 @@ public class Microgame_FocusUp : MicrogameBase
                                 if (greatZoneInstance != null) ScaleInstanceX(greatZoneInstance, factor);
                                 if (goodZoneInstance != null) ScaleInstanceX(goodZoneInstance, factor);
                                 // recompute half widths after shrink
-                                halfG = GetHalfWidthWorld(greatZoneInstance);
-                                halfO = GetHalfWidthWorld(goodZoneInstance);
+                                halfGreat = GetHalfWidthWorld(greatZoneInstance);
+                                halfGood = GetHalfWidthWorld(goodZoneInstance);
                                 // recompute local bounds and candidates
-                                greatMin = halfG / L;
-                                greatMax = 1f - (halfG / L);
-                                goodMin = halfO / L;
-                                goodMax = 1f - (halfO / L);
+                                greatMin = halfGreat / L;
+                                greatMax = 1f - (halfGreat / L);
+                                goodMin = halfGood / L;
+                                goodMax = 1f - (halfGood / L);
                                 // pick fresh candidates (random)
                                 greatCandidate = UnityEngine.Random.Range(greatMin, greatMax);
                                 goodCandidate = UnityEngine.Random.Range(goodMin, goodMax);
