@@ -154,8 +154,7 @@ public class CableVisualController : MonoBehaviour
             Vector3 b = Vector3.Lerp(p1, p2, t);
             // Lerping the two lerps gives the quadratic Bezier point; at t = 0.5 with the example
             // above the curve's lowest point is (1,-0.15), half the control point's dip.
-            Vector3 p = Vector3.Lerp(a, b, t);
-            pts[i] = p;
+            pts[i] = Vector3.Lerp(a, b, t);
         }
 
         lineRenderer.positionCount = count;

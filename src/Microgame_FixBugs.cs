@@ -86,17 +86,15 @@ public class Microgame_FixBugs : MicrogameBase
 
         Vector3 spawnPos = transform.position;
         Quaternion spawnRot = Quaternion.identity;
-        // The background is always parented to this object, even when backgroundRoomPos supplies
-        // position and rotation, so it is removed along with the microgame.
-        Transform parentTransform = transform;
-
         if (backgroundRoomPos != null)
         {
             spawnPos = backgroundRoomPos.position;
             spawnRot = backgroundRoomPos.rotation;
         }
 
-        spawnedBackground = Instantiate(prefab, spawnPos, spawnRot, parentTransform);
+        // The background is always parented to this object, even when backgroundRoomPos supplies
+        // position and rotation, so it is removed along with the microgame.
+        spawnedBackground = Instantiate(prefab, spawnPos, spawnRot, transform);
         if (spawnedBackground != null)
         {
             // Name it in the hierarchy for easier debugging

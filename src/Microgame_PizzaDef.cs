@@ -67,8 +67,7 @@ public class Microgame_PizzaDef : MicrogameBase
             Debug.LogError("Pizza Transform not assigned! Using Center (0,0).");
             // A fallback pizza at the origin keeps the distance and movement code from needing
             // null checks on pizzaTransform.
-            GameObject temp = new GameObject("TempPizza");
-            pizzaTransform = temp.transform;
+            pizzaTransform = new GameObject("TempPizza").transform;
         }
 
         // 4. Set Difficulty
