@@ -55,7 +55,7 @@ public class MainMenuManager : MonoBehaviour
     // runtime coroutine handles for panel-show timer
     private Coroutine currentPanelTimer;
     /// <summary>
-    /// Written and cleared but not read in the code shown.
+    /// Written and cleared, but never read.
     /// </summary>
     private GameObject currentPanelShown;
 
